@@ -5,6 +5,20 @@ using System.Threading;
 
 namespace Garvevex.SerialComm {
   /// <summary>
+  /// Raised when a port cannot be opened or connected.
+  /// </summary>
+  public class SerialPortException : ApplicationException {
+
+    public SerialPortException(string message)
+      : base(message) {
+    }
+
+    public SerialPortException(string message, Exception inner)
+      : base(message, inner) {
+    }
+  }
+
+  /// <summary>
   /// Serial port accessed through the Win32 communications API.
   /// </summary>
   [Serializable]

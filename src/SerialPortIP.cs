@@ -192,10 +192,10 @@ namespace Garvevex.SerialComm {
     public SerialPortIP(string ipAddress, int ipPort, int Timeout, string RedirUserName, string RedirPassword) {
       this.ipAddress = ipAddress;
       this.ipPort = ipPort;
+      portSettings = new IPPortSettings();
       this.Timeout = Timeout;
       PortName = "TCP/IP";
       keepAlive = false;
-      portSettings = new IPPortSettings();
       interruptRead = false;
       this.RedirUserName = RedirUserName;
       this.RedirPassword = RedirPassword;
