@@ -215,7 +215,7 @@ namespace Garvevex.SerialComm {
             if (char_temp == '\n') {
               StringBuilder sb = new StringBuilder();
               if (response.Length > 0) {
-                if (response.ToString() == "OK") {
+                if (response.ToString() == "OK" || response.ToString() == "ERROR") {
                   break;
                 } 
                 if (response.ToString() == "NO DIALTONE" ||
