@@ -159,10 +159,15 @@ namespace Garvevex.SerialComm {
 
     public bool IsConnected {
       get {
-        // A zero-length non-blocking send detects a dropped connection without sending any data.
-        // WSAEWOULDBLOCK (10035) still counts as connected.
+        // A socket that polls readable with nothing to read was closed by the peer. A zero-length
+        // non-blocking send detects a dropped connection without sending any data where the
+        // runtime passes it to the system (Mono does not). WSAEWOULDBLOCK (10035) still counts as
+        // connected.
         byte[] b = new byte[0];
         try {
+          if (sckt.Poll(0, SelectMode.SelectRead) && sckt.Available == 0) {
+            return false;
+          }
           sckt.Blocking = false;
           sckt.Send(b);
           sckt.Blocking = true;
