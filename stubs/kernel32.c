@@ -211,6 +211,7 @@ BOOL ReadFile(intptr_t h, void *buffer, DWORD count, DWORD *nread, void *overlap
     long long wait = -1, left;
     struct pollfd p = { fd, POLLIN, 0 };
     ssize_t n;
+    int r;
 
     if (total > 0 || any) {
       left = start + total - now_ms();
@@ -223,10 +224,13 @@ BOOL ReadFile(intptr_t h, void *buffer, DWORD count, DWORD *nread, void *overlap
       if (wait < 0 || left < wait)
         wait = left;
     }
-    if (poll(&p, 1, wait > INT_MAX ? INT_MAX : (int) wait) <= 0)
+    r = poll(&p, 1, wait > INT_MAX ? INT_MAX : (int) wait);
+    if (r < 0 && errno == EINTR)
+      continue;
+    if (r <= 0)
       break;
     n = read(fd, (char *) buffer + got, count - got);
-    if (n < 0 && errno == EAGAIN)
+    if (n < 0 && (errno == EAGAIN || errno == EINTR))
       continue;
     if (n <= 0) {
       if (got == 0)
@@ -256,11 +260,15 @@ BOOL WriteFile(intptr_t h, const void *buffer, DWORD count, DWORD *written, void
     long long left = start + total - now_ms();
     struct pollfd p = { fd, POLLOUT, 0 };
     ssize_t n;
+    int r;
 
-    if (poll(&p, 1, total > 0 ? (int) (left < 0 ? 0 : left > INT_MAX ? INT_MAX : left) : -1) <= 0)
+    r = poll(&p, 1, total > 0 ? (int) (left < 0 ? 0 : left > INT_MAX ? INT_MAX : left) : -1);
+    if (r < 0 && errno == EINTR)
+      continue;
+    if (r <= 0)
       break;
     n = write(fd, (const char *) buffer + put, count - put);
-    if (n < 0 && errno == EAGAIN)
+    if (n < 0 && (errno == EAGAIN || errno == EINTR))
       continue;
     if (n < 0) {
       *written = put;
