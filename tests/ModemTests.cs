@@ -24,8 +24,7 @@ namespace Garvevex.SerialComm.Tests {
         Assert.Equal(28800, modem.ConnectRate);
 
         modem.Write(Encoding.ASCII.GetBytes("hello"));
-        byte[] buffer = new byte[64];
-        Assert.Equal("hello", Encoding.ASCII.GetString(buffer, 0, modem.Read(buffer)));
+        Assert.Equal("hello", SerialPortTests.ReadAll(modem));
 
         modem.Close();
         Assert.False(modem.IsOpen);

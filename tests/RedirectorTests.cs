@@ -23,8 +23,7 @@ namespace Garvevex.SerialComm.Tests {
         port.Open();
         Assert.True(port.IsOpen);
         port.Write(Encoding.ASCII.GetBytes("to the station"));
-        byte[] buffer = new byte[64];
-        Assert.Equal("to the station", Encoding.ASCII.GetString(buffer, 0, port.Read(buffer)));
+        Assert.Equal("to the station", SerialPortTests.ReadAll(port));
         port.Close();
 
         SerialPortIP wrong = NewPort("guess");

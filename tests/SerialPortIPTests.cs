@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -32,11 +31,6 @@ namespace Garvevex.SerialComm.Tests {
       return Encoding.ASCII.GetString(buffer, 0, peer.GetStream().Read(buffer, 0, buffer.Length));
     }
 
-    static string Read(SerialPort port) {
-      byte[] buffer = new byte[256];
-      return Encoding.ASCII.GetString(buffer, 0, port.Read(buffer));
-    }
-
     [Fact]
     public void ReadsWithTheFirstByteAndGapTimeouts() {
       SerialPortIP port = new SerialPortIP("127.0.0.1", ListenerPort, 2, "", "");
@@ -55,14 +49,12 @@ namespace Garvevex.SerialComm.Tests {
         });
         sender.Start();
         // A 1 s gap ends the first read.
-        Assert.Equal("abcd", Read(port));
-        Assert.Equal("ef", Read(port));
+        Assert.Equal("abcd", SerialPortTests.ReadAll(port));
+        Assert.Equal("ef", SerialPortTests.ReadAll(port));
         sender.Join();
 
         // Nothing comes: the read gives up after Timeout seconds.
-        Stopwatch watch = Stopwatch.StartNew();
-        Assert.Equal("", Read(port));
-        Assert.InRange(watch.ElapsedMilliseconds, 1800, 3500);
+        Assert.InRange(SerialPortTests.IdleReadMilliseconds(port), 1800, 3500);
 
         Send(peer, "stale");
         Thread.Sleep(200);
@@ -82,9 +74,7 @@ namespace Garvevex.SerialComm.Tests {
       port.Open();
       using (TcpClient peer = listener.AcceptTcpClient()) {
         Timer interrupt = new Timer(state => port.InterruptRead(true), null, 500, Timeout.Infinite);
-        Stopwatch watch = Stopwatch.StartNew();
-        Assert.Equal("", Read(port));
-        Assert.InRange(watch.ElapsedMilliseconds, 400, 3000);
+        Assert.InRange(SerialPortTests.IdleReadMilliseconds(port), 400, 3000);
         interrupt.Dispose();
         port.Close();
       }
@@ -122,7 +112,7 @@ namespace Garvevex.SerialComm.Tests {
         Assert.True(port.IsOpen);
 
         Send(caller, "hello");
-        Assert.Equal("hello", Read(port));
+        Assert.Equal("hello", SerialPortTests.ReadAll(port));
         Assert.True(port.Write(Encoding.ASCII.GetBytes("welcome")));
         Assert.Equal("welcome", Receive(caller));
 

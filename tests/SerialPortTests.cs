@@ -6,12 +6,12 @@ using Xunit;
 
 namespace Garvevex.SerialComm.Tests {
   public class SerialPortTests {
-    static string ReadAll(SerialPort port) {
+    internal static string ReadAll(SerialPort port) {
       byte[] buffer = new byte[256];
       return Encoding.ASCII.GetString(buffer, 0, port.Read(buffer));
     }
 
-    static long IdleReadMilliseconds(SerialPort port) {
+    internal static long IdleReadMilliseconds(SerialPort port) {
       Stopwatch watch = Stopwatch.StartNew();
       Assert.Equal(0, port.Read(new byte[16]));
       return watch.ElapsedMilliseconds;
