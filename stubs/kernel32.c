@@ -105,6 +105,11 @@ BOOL SetupComm(intptr_t h, DWORD in_queue, DWORD out_queue) {
   return handle(h) < 0 ? fail() : 1;
 }
 
+/* Raises or drops a modem line; fails where the device has no such line. */
+static int set_line(int fd, int line, int on) {
+  return ioctl(fd, on ? TIOCMBIS : TIOCMBIC, &line);
+}
+
 static speed_t speed_of(DWORD rate) {
   switch (rate) {
   case 110: return B110;
@@ -128,7 +133,6 @@ BOOL SetCommState(intptr_t h, const DCB *dcb) {
   int fd = handle(h);
   speed_t speed = speed_of(dcb->BaudRate);
   DWORD dtr = (dcb->flags >> 4) & 3, rts = (dcb->flags >> 12) & 3;
-  int line;
 
   if (fd < 0 || tcgetattr(fd, &tio) != 0)
     return fail();
@@ -164,16 +168,8 @@ BOOL SetCommState(intptr_t h, const DCB *dcb) {
     return fail();
 
   /* DTR and RTS follow their control modes where the device has the lines. */
-  line = TIOCM_DTR;
-  if (dtr == 1 || dtr == 2)
-    ioctl(fd, TIOCMBIS, &line);
-  else
-    ioctl(fd, TIOCMBIC, &line);
-  line = TIOCM_RTS;
-  if (rts != 0)
-    ioctl(fd, TIOCMBIS, &line);
-  else
-    ioctl(fd, TIOCMBIC, &line);
+  set_line(fd, TIOCM_DTR, dtr == 1 || dtr == 2);
+  set_line(fd, TIOCM_RTS, rts != 0);
   return 1;
 }
 
@@ -296,14 +292,14 @@ BOOL ClearCommError(intptr_t h, DWORD *errors, COMSTAT *stat) {
 }
 
 BOOL EscapeCommFunction(intptr_t h, DWORD func) {
-  int fd = handle(h), line, r;
+  int fd = handle(h), r;
   if (fd < 0)
     return fail();
   switch (func) {
-  case 3: line = TIOCM_RTS; r = ioctl(fd, TIOCMBIS, &line); break;  /* SETRTS */
-  case 4: line = TIOCM_RTS; r = ioctl(fd, TIOCMBIC, &line); break;  /* CLRRTS */
-  case 5: line = TIOCM_DTR; r = ioctl(fd, TIOCMBIS, &line); break;  /* SETDTR */
-  case 6: line = TIOCM_DTR; r = ioctl(fd, TIOCMBIC, &line); break;  /* CLRDTR */
+  case 3: r = set_line(fd, TIOCM_RTS, 1); break;  /* SETRTS */
+  case 4: r = set_line(fd, TIOCM_RTS, 0); break;  /* CLRRTS */
+  case 5: r = set_line(fd, TIOCM_DTR, 1); break;  /* SETDTR */
+  case 6: r = set_line(fd, TIOCM_DTR, 0); break;  /* CLRDTR */
   case 8: r = ioctl(fd, TIOCSBRK); break;  /* SETBREAK */
   case 9: r = ioctl(fd, TIOCCBRK); break;  /* CLRBREAK */
   default: errno = EINVAL; r = -1; break;
