@@ -210,11 +210,18 @@ namespace Garvevex.SerialComm
 		}
 
 		/// <summary>
-		/// OK only when a value differs from the load-time snapshot. Convert.ToInt32 throws on
-		/// non-numeric port or timeout text.
+		/// OK only when a value differs from the load-time snapshot. Non-numeric port or timeout
+		/// text is rejected: the dialog stays open.
 		/// </summary>
 		private void OnOk(object sender, EventArgs e)
 		{
+			int number;
+			if (!int.TryParse(textIPPort.Text, out number) || !int.TryParse(textTimeout.Text, out number))
+			{
+				DialogResult = DialogResult.None;
+				return;
+			}
+
 			// if the options have changed then of important
 			if (textIPAddress.Text    != ipAddress ||
 				Convert.ToInt32(textIPPort.Text) != ipPort ||

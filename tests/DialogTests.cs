@@ -100,6 +100,22 @@ namespace Garvevex.SerialComm.Tests {
         dialog.Timeout = 15;
         Assert.Equal(DialogResult.Cancel, Show(dialog, () => Click(dialog, "btnOk")));
       }
+
+      using (SerialPortIPDlg dialog = new SerialPortIPDlg()) {
+        dialog.Timeout = 15;
+        Exception error = null;
+        DialogResult afterOk = DialogResult.OK;
+        DialogResult result = Show(dialog, () => {
+          dialog.textIPPort.Text = "";
+          error = Record.Exception(() => Click(dialog, "btnOk"));
+          afterOk = dialog.DialogResult;
+          Click(dialog, "btnCancel");
+        });
+        Assert.Null(error);
+        Assert.Equal(DialogResult.None, afterOk);
+        Assert.Equal(DialogResult.Cancel, result);
+        Assert.Equal(3001, dialog.IPPort);
+      }
     }
 
     [Fact]
