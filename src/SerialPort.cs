@@ -265,6 +265,8 @@ namespace Garvevex.SerialComm {
               APIErrors error = (APIErrors) Win32Error;
 
               throw new SerialPortException("Failed opening port: " + error.ToString());
+            } else {
+              throw new SerialPortException("Failed opening port: error " + Win32Error);
             }
           }
         }

@@ -22,6 +22,7 @@ typedef uint16_t WORD;
 
 #define MAXDWORD 0xFFFFFFFFu
 #define ERROR_FILE_NOT_FOUND 2
+#define ERROR_PATH_NOT_FOUND 3
 #define ERROR_ACCESS_DENIED 5
 #define ERROR_INVALID_HANDLE 6
 #define ERROR_GEN_FAILURE 31
@@ -52,6 +53,7 @@ static COMMTIMEOUTS timeouts[MAX_HANDLES];
 static BOOL fail(void) {
   switch (errno) {
   case ENOENT: case ENXIO: errno = ERROR_FILE_NOT_FOUND; break;
+  case ENOTDIR: errno = ERROR_PATH_NOT_FOUND; break;
   case EACCES: case EPERM: case EBUSY: case EWOULDBLOCK: errno = ERROR_ACCESS_DENIED; break;
   case EBADF: errno = ERROR_INVALID_HANDLE; break;
   case ENOTTY: errno = ERROR_NOT_SUPPORTED; break;

@@ -135,6 +135,10 @@ namespace Garvevex.SerialComm.Tests {
       SerialPort missing = new SerialPort("/dev/no-such-port", new BasicPortSettings());
       SerialPortException notFound = Assert.Throws<SerialPortException>(() => missing.Open());
       Assert.Equal("Failed opening port: ERROR_FILE_NOT_FOUND", notFound.Message);
+
+      SerialPort underAFile = new SerialPort("/dev/null/ttyS0", new BasicPortSettings());
+      SerialPortException pathNotFound = Assert.Throws<SerialPortException>(() => underAFile.Open());
+      Assert.Equal("Failed opening port: error 3", pathNotFound.Message);
     }
   }
 }
