@@ -150,10 +150,11 @@ namespace Garvevex.SerialComm {
       }
 
       // dial the number
+      connectRate = 0;
       resp = ModemCommand("ATS7=240DT" + phoneNumber, connectTimeout * 1000, 1);
 
       // ConnectRate is set by the CONNECT parsing in ModemCommand; zero covers NO CARRIER, BUSY,
-      // NO DIALTONE, and a timeout with no reply.
+      // NO DIALTONE, and a timeout with no reply, as it is cleared before the dial.
       if (ConnectRate > 0) {
         Thread.Sleep(1000);
       } else {
@@ -286,7 +287,10 @@ namespace Garvevex.SerialComm {
         Write(enc.GetBytes("+++"));
         Thread.Sleep(1200);
 
-        ModemCommand("ATH0", 1, 1);
+        // OK to ATH0 means the line is hung up.
+        if (ModemCommand("ATH0", 2000, 1) == "OK") {
+          connectRate = 0;
+        }
         retry++;
       } while (connectRate > 0 && retry < 3);
     }

@@ -3,9 +3,10 @@
  * a pty, prints the path of its slave (the port to open) as its first line, and serves it.
  * In command mode it echoes what it gets and answers each line ended by \r: OK to an AT
  * command, ERROR to a line that is not one, and CONNECT <rate> to a dial (BUSY for the busy
- * number). Online it echoes data back, as the far end would; "+++" followed by a second of
- * silence returns to command mode with OK. It prints each command line and each "+++" it
- * acts on. Usage: modem [-r rate] [-b busy-number] [-q]; -q is a modem that never answers.
+ * number, no reply for the silent one). Online it echoes data back, as the far end would;
+ * "+++" followed by a second of silence returns to command mode with OK. It prints each
+ * command line and each "+++" it acts on.
+ * Usage: modem [-r rate] [-b busy-number] [-s silent-number] [-q]; -q never answers.
  */
 #define _GNU_SOURCE
 #include <ctype.h>
@@ -27,7 +28,7 @@ static void reply(const char *text) {
 }
 
 /* Answers one command line; returns 1 when a dial connects. */
-static int command(char *line, const char *rate, const char *busy) {
+static int command(char *line, const char *rate, const char *busy, const char *silent) {
   char *at, *p;
 
   printf("%s\n", line);
@@ -51,6 +52,8 @@ static int command(char *line, const char *rate, const char *busy) {
         reply("BUSY");
         return 0;
       }
+      if (silent && strcmp(p, silent) == 0)
+        return 0;
       snprintf(connect, sizeof connect, "CONNECT %s", rate);
       reply(connect);
       return 1;
@@ -61,20 +64,22 @@ static int command(char *line, const char *rate, const char *busy) {
 }
 
 int main(int argc, char **argv) {
-  const char *rate = "33600", *busy = NULL;
+  const char *rate = "33600", *busy = NULL, *silent = NULL;
   char line[256];
   int opt, quiet = 0, online = 0, plus = 0, len = 0, slave;
   struct termios tio;
 
-  while ((opt = getopt(argc, argv, "r:b:q")) != -1) {
+  while ((opt = getopt(argc, argv, "r:b:s:q")) != -1) {
     if (opt == 'r')
       rate = optarg;
     else if (opt == 'b')
       busy = optarg;
+    else if (opt == 's')
+      silent = optarg;
     else if (opt == 'q')
       quiet = 1;
     else {
-      fprintf(stderr, "usage: modem [-r rate] [-b busy-number] [-q]\n");
+      fprintf(stderr, "usage: modem [-r rate] [-b busy-number] [-s silent-number] [-q]\n");
       return 2;
     }
   }
@@ -110,7 +115,7 @@ int main(int argc, char **argv) {
         plus = buf[i] == '+' ? plus + 1 : 0;
       } else if (buf[i] == '\r') {
         line[len] = '\0';
-        online = command(line, rate, busy);
+        online = command(line, rate, busy, silent);
         len = 0;
       } else if (buf[i] != '\n' && len < (int) sizeof line - 1) {
         line[len++] = buf[i];

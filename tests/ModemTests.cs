@@ -35,7 +35,7 @@ namespace Garvevex.SerialComm.Tests {
 
     [Fact]
     public void DialFailuresRaiseModemExceptionAndClose() {
-      using (StandIn standIn = new StandIn("modem", "-b 5550000")) {
+      using (StandIn standIn = new StandIn("modem", "-b 5550000 -s 5559999")) {
         Modem busy = NewModem(standIn, "5550000");
         ModemException e = Assert.Throws<ModemException>(() => busy.Open());
         Assert.Equal("Dial response = \"BUSY\"", e.Message);
@@ -47,6 +47,17 @@ namespace Garvevex.SerialComm.Tests {
         e = Assert.Throws<ModemException>(() => badConfig.Open());
         Assert.Equal("Config response = \"ERROR\"", e.Message);
         Assert.False(badConfig.IsOpen);
+
+        // A redial that gets no reply fails, though the call before it connected.
+        Modem redial = NewModem(standIn, "5551234");
+        redial.Open();
+        redial.Write(Encoding.ASCII.GetBytes("+++"));
+        Thread.Sleep(1500);
+        redial.PhoneNumber = "5559999";
+        redial.ConnectTimeout = 1;
+        e = Assert.Throws<ModemException>(() => redial.Dial());
+        Assert.Equal("Dial response = \"\"", e.Message);
+        Assert.False(redial.IsOpen);
       }
 
       // Cancel ends the wait for a modem that never answers.
