@@ -215,7 +215,7 @@ namespace Garvevex.SerialComm {
     }
 
     public override void Open() {
-      isOpen = false;
+      Close();
       if (!isOpen) {
         if (UseRedirector) {
           // The redirector address and port overwrite ipAddress and ipPort, and they keep those
@@ -230,9 +230,9 @@ namespace Garvevex.SerialComm {
             Trace.WriteLine("   " + addr.ToString());
           }
 
-          // Only the first resolved address is used; if resolution returns no address, indexing
-          // throws and the error is wrapped below.
-          IPAddress oneAddr = addresses[0];
+          // Only one address is used: the first IPv4 one, as the socket is IPv4, else the first.
+          // If resolution returns no address, indexing throws and the error is wrapped below.
+          IPAddress oneAddr = Array.Find(addresses, a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses[0];
           Trace.WriteLine("Using IPAddress " + oneAddr.ToString());
 
           IPEndPoint ep = new IPEndPoint(oneAddr, ipPort);
@@ -247,7 +247,11 @@ namespace Garvevex.SerialComm {
 
         } catch (Exception e) {
           // Every resolve or connect failure reaches callers as SerialPortException with the cause
-          // kept as the inner exception.
+          // kept as the inner exception, and the new socket is closed.
+          if (sckt != null) {
+            sckt.Close();
+          }
+          isOpen = false;
           throw new SerialPortException(e.Message, e);
         }
 
