@@ -215,8 +215,8 @@ namespace Garvevex.SerialComm
 		/// </summary>
 		private void OnOk(object sender, EventArgs e)
 		{
-			int number;
-			if (!int.TryParse(textIPPort.Text, out number) || !int.TryParse(textTimeout.Text, out number))
+			int port, seconds;
+			if (!int.TryParse(textIPPort.Text, out port) || !int.TryParse(textTimeout.Text, out seconds))
 			{
 				DialogResult = DialogResult.None;
 				return;
@@ -224,8 +224,8 @@ namespace Garvevex.SerialComm
 
 			// if the options have changed then of important
 			if (textIPAddress.Text    != ipAddress ||
-				Convert.ToInt32(textIPPort.Text) != ipPort ||
-				Convert.ToInt32(textTimeout.Text) != timeout)
+				port != ipPort ||
+				seconds != timeout)
 				DialogResult = DialogResult.OK;
 			else
 				DialogResult = DialogResult.Cancel;
