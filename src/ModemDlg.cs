@@ -20,7 +20,7 @@ namespace Garvevex.SerialComm
 		public System.Windows.Forms.Label lblInitString;
 		public System.Windows.Forms.Label lblPhoneNumber;
 		public System.Windows.Forms.CheckBox checkUseInitString;
-		private System.Windows.Forms.Button button1;
+		private System.Windows.Forms.Button btnPortSettings;
 		private System.Windows.Forms.ComboBox cbPhoneNumber;
 		private System.Windows.Forms.ComboBox cbInitString;
 		public System.Windows.Forms.Label lblConnectTimeout;
@@ -56,7 +56,7 @@ namespace Garvevex.SerialComm
 			this.lblInitString = new System.Windows.Forms.Label();
 			this.checkUseInitString = new System.Windows.Forms.CheckBox();
 			this.lblPhoneNumber = new System.Windows.Forms.Label();
-			this.button1 = new System.Windows.Forms.Button();
+			this.btnPortSettings = new System.Windows.Forms.Button();
 			this.cbPhoneNumber = new System.Windows.Forms.ComboBox();
 			this.cbInitString = new System.Windows.Forms.ComboBox();
 			this.lblConnectTimeout = new System.Windows.Forms.Label();
@@ -120,15 +120,15 @@ namespace Garvevex.SerialComm
 			this.lblPhoneNumber.TabIndex = 31;
 			this.lblPhoneNumber.Text = "Phone number:";
 			// 
-			// button1
+			// btnPortSettings
 			// 
-			this.button1.Location = new System.Drawing.Point(87, 85);
-			this.button1.Name = "button1";
-			this.button1.Size = new System.Drawing.Size(104, 23);
-			this.button1.TabIndex = 2;
-			this.button1.Text = "Port Settings...";
-			this.button1.UseVisualStyleBackColor = true;
-			this.button1.Click += new System.EventHandler(this.OnBtnPortSettings);
+			this.btnPortSettings.Location = new System.Drawing.Point(87, 85);
+			this.btnPortSettings.Name = "btnPortSettings";
+			this.btnPortSettings.Size = new System.Drawing.Size(104, 23);
+			this.btnPortSettings.TabIndex = 2;
+			this.btnPortSettings.Text = "Port Settings...";
+			this.btnPortSettings.UseVisualStyleBackColor = true;
+			this.btnPortSettings.Click += new System.EventHandler(this.OnBtnPortSettings);
 			// 
 			// cbPhoneNumber
 			// 
@@ -179,7 +179,7 @@ namespace Garvevex.SerialComm
 			// 
 			this.gbInitString.Controls.Add(this.cbInitString);
 			this.gbInitString.Controls.Add(this.lblInitString);
-			this.gbInitString.Controls.Add(this.button1);
+			this.gbInitString.Controls.Add(this.btnPortSettings);
 			this.gbInitString.Controls.Add(this.checkUseInitString);
 			this.gbInitString.Location = new System.Drawing.Point(12, 120);
 			this.gbInitString.Name = "gbInitString";

@@ -75,7 +75,7 @@ namespace Garvevex.SerialComm.Tests {
           Click(dialog.dlgSerialPort, "btnOk");
         }));
         DialogResult result = Show(dialog, () => {
-          Click(dialog, "button1");
+          Click(dialog, "btnPortSettings");
           Click(dialog, "btnOk");
         });
         Assert.Equal("/dev/ttyS1", dialog.dlgSerialPort.PortName);
