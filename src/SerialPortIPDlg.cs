@@ -18,7 +18,7 @@ namespace Garvevex.SerialComm
 		public System.Windows.Forms.TextBox textIPAddress;
 		public System.Windows.Forms.TextBox textIPPort;
 		private TextBox textTimeout;
-		protected Label label1;
+		protected Label lblTimeout;
 
 		protected string ipAddress;
 		protected int ipPort;
@@ -42,7 +42,7 @@ namespace Garvevex.SerialComm
 			this.lblIPPort = new System.Windows.Forms.Label();
 			this.textIPPort = new System.Windows.Forms.TextBox();
 			this.textTimeout = new System.Windows.Forms.TextBox();
-			this.label1 = new System.Windows.Forms.Label();
+			this.lblTimeout = new System.Windows.Forms.Label();
 			this.SuspendLayout();
 			// 
 			// btnCancel
@@ -108,14 +108,14 @@ namespace Garvevex.SerialComm
 			this.textTimeout.Size = new System.Drawing.Size(95, 20);
 			this.textTimeout.TabIndex = 32;
 			// 
-			// label1
+			// lblTimeout
 			// 
-			this.label1.AutoSize = true;
-			this.label1.Location = new System.Drawing.Point(29, 82);
-			this.label1.Name = "label1";
-			this.label1.Size = new System.Drawing.Size(62, 13);
-			this.label1.TabIndex = 33;
-			this.label1.Text = "Timeout (s):";
+			this.lblTimeout.AutoSize = true;
+			this.lblTimeout.Location = new System.Drawing.Point(29, 82);
+			this.lblTimeout.Name = "lblTimeout";
+			this.lblTimeout.Size = new System.Drawing.Size(62, 13);
+			this.lblTimeout.TabIndex = 33;
+			this.lblTimeout.Text = "Timeout (s):";
 			// 
 			// SerialPortIPDlg
 			// 
@@ -124,7 +124,7 @@ namespace Garvevex.SerialComm
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 			this.CancelButton = this.btnCancel;
 			this.ClientSize = new System.Drawing.Size(231, 156);
-			this.Controls.Add(this.label1);
+			this.Controls.Add(this.lblTimeout);
 			this.Controls.Add(this.textTimeout);
 			this.Controls.Add(this.lblIPPort);
 			this.Controls.Add(this.textIPPort);
