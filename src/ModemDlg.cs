@@ -381,7 +381,7 @@ namespace Garvevex.SerialComm
 				InitStrings.Insert(0, cbInitString.Text);
 			}
 
-			// if the options have changed then of important
+			// OK only if an option has changed
 			if (portSettingschanged ||
 				cbPhoneNumber.Text != phoneNumber ||
 				ConnectTimeout != connectTimeout ||

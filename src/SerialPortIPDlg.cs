@@ -222,7 +222,7 @@ namespace Garvevex.SerialComm
 				return;
 			}
 
-			// if the options have changed then of important
+			// OK only if an option has changed
 			if (textIPAddress.Text    != ipAddress ||
 				port != ipPort ||
 				seconds != timeout)
