@@ -264,7 +264,7 @@ namespace Garvevex.SerialComm {
           Thread.Sleep(100);
         }
       }
-      Trace.WriteLine("Modem command: " + cmd.ToString() + ", response: " + response.ToString());
+      Trace.WriteLine("Modem command: " + cmd + ", response: " + response.ToString());
       return response.ToString();
     }
 

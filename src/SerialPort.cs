@@ -491,8 +491,6 @@ namespace Garvevex.SerialComm {
         if (written == buffer.Length) {
           return true;
         }
-      } else {
-        int lastError = Marshal.GetLastWin32Error();
       }
 
       return false;

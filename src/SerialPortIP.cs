@@ -225,7 +225,7 @@ namespace Garvevex.SerialComm {
         }
         try {
           IPAddress[] addresses = Dns.GetHostAddresses(ipAddress);
-          Trace.WriteLine("Found the following IP addresses for host " + ipAddress.ToString());
+          Trace.WriteLine("Found the following IP addresses for host " + ipAddress);
           foreach (IPAddress addr in addresses) {
             Trace.WriteLine("   " + addr.ToString());
           }
@@ -387,7 +387,6 @@ namespace Garvevex.SerialComm {
         // total time runs out. With IPPortSettings, that is up to 15000 ms for the first byte,
         // stopping after 1000 ms of silence. The multiplier is not used.
         int timeStart = Environment.TickCount;
-        int numLocalRead = 1;
 
         // first check how many bytes are available from input buffer
         while (IsConnected && NumberBytesInputBuffer() <= 0 && Environment.TickCount - timeStart < DetailedSettings.ReadTotalTimeoutConstant) {
@@ -408,8 +407,6 @@ namespace Garvevex.SerialComm {
             if (IsConnected == false)
               break;
             if (KeyPressed()) {
-              numLocalRead++;
-
               nread += sckt.Receive(buffer, nread, buffer.Length - nread, SocketFlags.None);
 
               timeStart2 = Environment.TickCount;
