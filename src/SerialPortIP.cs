@@ -173,7 +173,7 @@ namespace Garvevex.SerialComm {
           sckt.Blocking = true;
         } catch (SocketException se) {
                 
-          return se.ErrorCode == 10035;  // this is a blocking failure - the socket is still ok, though
+          return se.ErrorCode == (int) SocketError.WouldBlock;  // this is a blocking failure - the socket is still ok, though
         }
        
         return true;
